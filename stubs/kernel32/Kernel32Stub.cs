@@ -22,6 +22,9 @@ namespace Stubs
     /// </summary>
     static readonly SetEventCallback m_SetEvent = SetEvent;
 
+    /// <summary>
+    /// Hands libkernel32.so the delegate that sets an event
+    /// </summary>
     [DllImport("kernel32")]
     static extern void Kernel32StubSetEventCallback(SetEventCallback setEvent);
 
@@ -33,6 +36,10 @@ namespace Stubs
       Kernel32StubSetEventCallback(m_SetEvent);
     }
 
+    /// <summary>
+    /// Sets the event whose handle is given
+    /// </summary>
+    /// <param name="eventHandle">Handle of the event</param>
     static void SetEvent(IntPtr eventHandle)
     {
       new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(eventHandle, false) }.Set();

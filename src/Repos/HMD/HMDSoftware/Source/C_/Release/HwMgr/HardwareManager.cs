@@ -16,6 +16,9 @@ namespace HwMgr
     /// </summary>
     static readonly HardwareManager m_Instance = new HardwareManager();
 
+    /// <summary>
+    /// Constructor - only the one instance is made
+    /// </summary>
     HardwareManager()
     {
     }
@@ -81,6 +84,10 @@ namespace HwMgr
     /// </summary>
     SafeFileHandle m_DeviceId;
 
+    /// <summary>
+    /// Constructor - holds the handle of an opened device
+    /// </summary>
+    /// <param name="deviceId">Handle of the opened device</param>
     internal PciDevice(SafeFileHandle deviceId)
     {
       m_DeviceId = deviceId;
