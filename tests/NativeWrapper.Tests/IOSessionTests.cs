@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using HwMgr;
@@ -80,12 +81,18 @@ namespace NativeWrapper.Tests
     public void AsynchronousWriteThenRead()
     {
       byte[] data = new byte[2];
-      uint written, read;
+      uint written, read, transferred;
       using (IOSession session = Open(true))
       {
         Assert.True(session.GetResult(session.BeginWrite(new SafePinnedObject(new byte[] { 7, 8 }), 2), out written));
         Assert.True(session.GetResult(session.BeginRead(new SafePinnedObject(data), 2), out read));
+
+        // Windows' thread pool runs the completion callback, which frees the overlapped structure
+        IOResult completed = session.BeginRead(new SafePinnedObject(new byte[2]), 2);
+        completed.GetType().GetMethod("TaskCompletionCallback", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(completed, new object[] { 0u, 1u, null });
+        Assert.True(session.GetResult(completed, out transferred));
       }
+      Assert.Equal(1u, transferred);
       Assert.Equal(2u, written);
       Assert.Equal(2u, read);
       Assert.Equal(new byte[] { 7, 8 }, data);

@@ -782,6 +782,13 @@ namespace NativeWrapper
         throw new System.ArgumentException("IOSession.GetResult() - Invalid argument", "ioResult");
       }
 
+      // The completion callback has stored the results and freed the overlapped structure
+      if (task.IsCompleted)
+      {
+        numberOfBytesTransferred = task.NumBytesTransferred;
+        return task.ErrorCode == 0;
+      }
+
       bool retValue = false;
       try
       {
