@@ -188,7 +188,7 @@ namespace NativeWrapper
 
         // Store results from P/Inovke (stored in Last Error "errno" in .Net Core) - See https://msdn.microsoft.com/en-us/library/system.runtime.interopservices.marshal.getlastwin32error(v=vs.110).aspx
         task.ErrorCode = (uint)this.GetLastError();
-        task.NumBytesTransferred = (uint)returnSize;
+        task.NumBytesTransferred = returnSize;
         task.IsCompleted = true;
         task.IOPending = false;
 
@@ -256,7 +256,7 @@ namespace NativeWrapper
 
         // Store results from P/Inovke (stored in Last Error "errno" in .Net Core) - See https://msdn.microsoft.com/en-us/library/system.runtime.interopservices.marshal.getlastwin32error(v=vs.110).aspx
         task.ErrorCode = (uint)this.GetLastError();
-        task.NumBytesTransferred = (uint)returnSize; 
+        task.NumBytesTransferred = returnSize; 
         task.IsCompleted = true;
         task.IOPending = false;
 
@@ -321,7 +321,7 @@ namespace NativeWrapper
         
         // Store results from P/Inovke (stored in Last Error "errno" in .Net Core) - See https://msdn.microsoft.com/en-us/library/system.runtime.interopservices.marshal.getlastwin32error(v=vs.110).aspx
         task.ErrorCode = (uint)this.GetLastError();
-        task.NumBytesTransferred = (uint)returnSize; 
+        task.NumBytesTransferred = returnSize; 
         task.IsCompleted = true;
         task.IOPending = false;
 
@@ -836,7 +836,7 @@ namespace NativeWrapper
     /// <returns>The last-error code value</returns>
     public int GetLastError()
     {
-      return Marshal.GetLastWin32Error(); ;
+      return Marshal.GetLastWin32Error();
     }
 
     /// <summary>
@@ -877,7 +877,7 @@ namespace NativeWrapper
       if (m_Asynchronous == false)
       {
         throw new Exception("IOSession.CheckNotAsynchronous() - I/O session is not setup for asynchronous I/O. " +
-          "Call synchronous I/O methods instead"); ;
+          "Call synchronous I/O methods instead");
       }
     }
 
@@ -889,7 +889,7 @@ namespace NativeWrapper
       if (m_Asynchronous)
       {
         throw new Exception("IOSession.CheckNotSynchronous() - I/O session is not setup for synchronous I/O. " +
-          "Call asynchronous I/O methods instead"); ;
+          "Call asynchronous I/O methods instead");
       }
     }
 
@@ -905,13 +905,13 @@ namespace NativeWrapper
       switch (access)
       {
         case FileAccess.Read:
-          retVal = (uint)0x80000000;
+          retVal = 0x80000000;
           break;
         case FileAccess.Write:
-          retVal = (uint)0x40000000;
+          retVal = 0x40000000;
           break;
         case FileAccess.ReadWrite:
-          retVal = (uint)(0x80000000 | 0x40000000);
+          retVal = 0x80000000 | 0x40000000;
           break;
       }
 
@@ -930,17 +930,17 @@ namespace NativeWrapper
       switch (share)
       {
         case FileShare.Read:
-          retVal = (uint)(0x00000001);
+          retVal = 0x00000001;
           break;
         case FileShare.Write:
-          retVal = (uint)(0x00000002);
+          retVal = 0x00000002;
           break;
         case FileShare.ReadWrite:
-          retVal = (uint)(0x00000001 | 0x00000002);
+          retVal = 0x00000001 | 0x00000002;
           break;
         case FileShare.None:
         default:
-          retVal = (uint)(0x00000000);
+          retVal = 0x00000000;
           break;
       }
 
