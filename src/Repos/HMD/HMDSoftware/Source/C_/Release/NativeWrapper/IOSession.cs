@@ -896,7 +896,7 @@ namespace NativeWrapper
     /// <summary>
     /// Converts FileAccess 'Enum' object to Win32API 'uint' constant
     /// </summary>
-    /// <param name="Access">File access flags</param>
+    /// <param name="access">File access flags</param>
     /// <returns>Win32API equivalent</returns>
     private uint ConvertToWin32ApiConstant(FileAccess access)
     {
@@ -1052,13 +1052,13 @@ namespace NativeWrapper
       GC.SuppressFinalize(this);
     }
 
+    bool m_Disposed;
     /// <summary>
     /// Called by IDispose interface. It is also called by the finalizer
     /// </summary>
     /// <param name="disposing">
     /// If true, Dispose() was called otherwise, the finalizer was called
     /// </param>
-    bool m_Disposed;
     protected virtual unsafe void Dispose(bool disposing)
     {
       if (!m_Disposed)

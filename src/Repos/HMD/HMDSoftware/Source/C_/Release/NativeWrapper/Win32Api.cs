@@ -18,13 +18,13 @@ namespace NativeWrapper
     /// <summary>
     /// Creates or opens a file or I/O device
     /// </summary>
-    /// <param name="lpFileName">File name</param>
-    /// <param name="dwDesiredAccess">Desired access</param>
-    /// <param name="dwShareMode">Share mode</param>
-    /// <param name="lpSecurityAttributes">Security attribute</param>
-    /// <param name="dwCreationDisposition">Create/Open file</param>
-    /// <param name="dwFlagsAndAttributes">Flags and attribute</param>
-    /// <param name="hTemplateFile">Template file</param>
+    /// <param name="fileName">File name</param>
+    /// <param name="desiredAccess">Desired access</param>
+    /// <param name="shareMode">Share mode</param>
+    /// <param name="securityAttributes">Security attribute</param>
+    /// <param name="creationDisposition">Create/Open file</param>
+    /// <param name="flagsAndAttributes">Flags and attribute</param>
+    /// <param name="templateFile">Template file</param>
     /// <returns>Handle of the file or I/O device</returns>
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern SafeFileHandle CreateFile(
@@ -39,14 +39,14 @@ namespace NativeWrapper
     /// <summary>
     /// Performs the specified operation on the I/O device
     /// </summary>
-    /// <param name="hDevice">device handle</param>
-    /// <param name="dwIoControlCode">ioctl code</param>
-    /// <param name="lpInBuffer">input data buffer</param>
-    /// <param name="nInBufferSize">size of the in data buffer</param>
-    /// <param name="lpOutBuffer">out data buffer</param>
-    /// <param name="nOutBufferSize">size of the out data buffer</param>
-    /// <param name="lpBytesReturned">bytes transferred</param>
-    /// <param name="lpOverlapped">overlapped std</param>
+    /// <param name="device">device handle</param>
+    /// <param name="ioControlCode">ioctl code</param>
+    /// <param name="inBuffer">input data buffer</param>
+    /// <param name="inBufferSize">size of the in data buffer</param>
+    /// <param name="outBuffer">out data buffer</param>
+    /// <param name="outBufferSize">size of the out data buffer</param>
+    /// <param name="bytesReturned">bytes transferred</param>
+    /// <param name="overlapped">overlapped std</param>
     /// <returns>True for success, false otherwise</returns>
     [DllImport("kernel32.dll", SetLastError = true)]
     internal static extern bool DeviceIoControl(
@@ -96,7 +96,7 @@ namespace NativeWrapper
     /// <summary>
     /// Cancels all pending input and output (I/O) operations that are issued by the calling thread for the specified file
     /// </summary>
-    /// <param name="hFile">Handle to the object</param>
+    /// <param name="device">Handle to the object</param>
     /// <returns>True for success, false otherwise</returns>
     [DllImport("kernel32", SetLastError = true)]
     internal static extern bool CancelIo(IntPtr device);
@@ -104,7 +104,7 @@ namespace NativeWrapper
     /// <summary>
     /// Retrieves the results of an overlapped operation on the specified file handle
     /// </summary>
-    /// <param name="hFile">Handle to the file</param>
+    /// <param name="file">Handle to the file</param>
     /// <param name="lpOverlapped">Pointer to a variable that was specified when the overlapped operation was started </param>
     /// <param name="lpNumberOfBytesTransferred">Number of bytes that were actually transferred</param>
     /// <param name="bWait">Specifies whether to wait for the operation to complete or not</param>
