@@ -166,7 +166,6 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
 
         // Dangerous routines directly accessing the OS...
         bool addRefSucceeded = false;
@@ -176,7 +175,7 @@ namespace NativeWrapper
         addRefSucceeded = false;
         outBuffer.DangerousAddRef(ref addRefSucceeded);
 
-        deviceIOControlResult = Win32Api.DeviceIoControl(
+        Win32Api.DeviceIoControl(
           m_DeviceHandle.DangerousGetHandle(),
           controlCode,
           inBuffer.DangerousGetHandle(),
@@ -239,7 +238,6 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
 
         // Dangerous routines directly accessing the OS...
         bool addRefSucceeded = false;
@@ -247,7 +245,7 @@ namespace NativeWrapper
         addRefSucceeded = false;
         buffer.DangerousAddRef(ref addRefSucceeded);
 
-        deviceIOControlResult = Win32Api.ReadFile(
+        Win32Api.ReadFile(
           m_DeviceHandle.DangerousGetHandle(),
           buffer.DangerousGetHandle(),
           numBytesToRead,
@@ -304,7 +302,6 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
 
         // Dangerous routines directly accessing the OS...
         bool addRefSucceeded = false;
@@ -312,7 +309,7 @@ namespace NativeWrapper
         addRefSucceeded = false;
         buffer.DangerousAddRef(ref addRefSucceeded);
 
-        deviceIOControlResult = Win32Api.WriteFile(
+        Win32Api.WriteFile(
           m_DeviceHandle.DangerousGetHandle(),
           buffer.DangerousGetHandle(),
           numBytesToWrite,
@@ -458,7 +455,7 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
+        bool readFileResult = false;
 
         // Dangerous routines directly accessing the OS...
         bool addRefSucceeded = false;
@@ -466,14 +463,14 @@ namespace NativeWrapper
         addRefSucceeded = false;
         buffer.DangerousAddRef(ref addRefSucceeded);
 
-        deviceIOControlResult = Win32Api.ReadFile(
+        readFileResult = Win32Api.ReadFile(
           m_DeviceHandle.DangerousGetHandle(),
           buffer.DangerousGetHandle(),
           numBytesToRead,
           out returnSize,
           new IntPtr(task.OverlappedPtr));
 
-        if (deviceIOControlResult == true)
+        if (readFileResult == true)
         {
           task.CompletedSynchronously = true;
         }
@@ -534,19 +531,19 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
+        bool readFileResult = false;
 
         bool addRefSucceeded = false;
         m_DeviceHandle.DangerousAddRef(ref addRefSucceeded);
         
-        deviceIOControlResult = Win32Api.ReadFile(
+        readFileResult = Win32Api.ReadFile(
           m_DeviceHandle.DangerousGetHandle(),
           pointer,
           numBytesToRead,
           out returnSize,
           new IntPtr(task.OverlappedPtr));
 
-        if (deviceIOControlResult == true)
+        if (readFileResult == true)
         {
           task.CompletedSynchronously = true;
         }
@@ -606,7 +603,7 @@ namespace NativeWrapper
 
         // Results
         uint returnSize = 0;
-        bool deviceIOControlResult = false;
+        bool writeFileResult = false;
 
         // Dangerous routines directly accessing the OS...
         bool addRefSucceeded = false;
@@ -614,14 +611,14 @@ namespace NativeWrapper
         addRefSucceeded = false;
         buffer.DangerousAddRef(ref addRefSucceeded);
 
-        deviceIOControlResult = Win32Api.WriteFile(
+        writeFileResult = Win32Api.WriteFile(
           m_DeviceHandle.DangerousGetHandle(),
           buffer.DangerousGetHandle(),
           numBytesToWrite,
           out returnSize,
           new IntPtr(task.OverlappedPtr));
 
-        if (deviceIOControlResult == true)
+        if (writeFileResult == true)
         {
           task.CompletedSynchronously = true;
         }
