@@ -12,7 +12,7 @@ using Xunit;
 namespace NativeWrapper.Tests
 {
   /// <summary>
-  /// The jobs of IOSession, run on the stand-in for kernel32
+  /// What IOSession does, run on the stand-in for kernel32
   /// </summary>
   public class IOSessionTests : IDisposable
   {
